@@ -231,6 +231,12 @@ namespace GeneXus.Programs
 			}
 		}
 
+		public CursorDef[] getCursors( )
+		{
+			cursorDefinitions();
+			return def;
+		}
+
 		private static CursorDef[] def;
 		private void cursorDefinitions( )
 		{
