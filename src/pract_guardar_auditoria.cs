@@ -111,6 +111,7 @@ namespace GeneXus.Programs
 			A158AActPgmNom = AV9AActPgmNom;
 			// The address is taken from the current context, not passed in by the caller.
 			A156AActIP = GXUtil.WrkSt( context);
+			GxAActPgmDes = AV10AActPgmDes;
 			A157AActPgmDes = GxAActPgmDes;
 			A155AActDes = GxAActDes;
 			// A new GUID on every call keeps two identical actions as separate rows.
