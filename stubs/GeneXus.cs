@@ -12,14 +12,6 @@ using GeneXus.Data;
 using GeneXus.Data.NTier;
 using Microsoft.Data.Sqlite;
 
-namespace GeneXus.Data.NTier.ADO { }
-namespace GeneXus.Images { }
-namespace GeneXus.Resources { }
-namespace GeneXus.Search { }
-namespace GeneXus.Security { }
-namespace GeneXus.Services { }
-namespace GeneXus.Web.Security { }
-
 namespace GeneXus.Procedure
 {
 	public abstract class GXProcedure
