@@ -115,7 +115,7 @@ namespace GeneXus.Programs
 			// Status 1 from cursor 0 becomes Gx_err 1 with the "GXM_noupdate" message. Any other
 			// status clears the error, so callers read the outcome from context.Gx_err rather than
 			// an exception.
-			if ( (pr_default.getStatus(0) == 1) )
+			if ( pr_default.getStatus(0) == 1 )
 			{
 				context.Gx_err = 1;
 				Gx_emsg = context.GetMessage( "GXM_noupdate", "");
@@ -150,7 +150,7 @@ namespace GeneXus.Programs
 		public override void initialize( )
 		{
 			GxAActDes = "";
-			A12AActFchHor = (DateTime)(DateTime.MinValue);
+			A12AActFchHor = DateTime.MinValue;
 			A159AActUsu = "";
 			A160AActUsuNom = "";
 			A158AActPgmNom = "";
@@ -158,7 +158,7 @@ namespace GeneXus.Programs
 			A157AActPgmDes = "";
 			GxAActPgmDes = "";
 			A155AActDes = "";
-			A11AActGUID = (Guid)(Guid.Empty);
+			A11AActGUID = Guid.Empty;
 			Gx_emsg = "";
 			// Cursors are provided by apract_guardar_auditoria__default. Index 0 is the single
 			// INSERT.
