@@ -101,8 +101,7 @@ namespace GeneXus.Programs
 			A158AActPgmNom = AV9AActPgmNom;
 			// The address is taken from the current context, not passed in by the caller.
 			A156AActIP = GXUtil.WrkSt( context);
-			GxAActPgmDes = AV10AActPgmDes;
-			A157AActPgmDes = GxAActPgmDes;
+			A157AActPgmDes = AV10AActPgmDes;
 			A155AActDes = GxAActDes;
 			// A new GUID on every call keeps two identical actions as separate rows.
 			A11AActGUID = Guid.NewGuid();
@@ -156,7 +155,6 @@ namespace GeneXus.Programs
 			A158AActPgmNom = "";
 			A156AActIP = "";
 			A157AActPgmDes = "";
-			GxAActPgmDes = "";
 			A155AActDes = "";
 			A11AActGUID = Guid.Empty;
 			Gx_emsg = "";
@@ -171,7 +169,6 @@ namespace GeneXus.Programs
 			context.Gx_err = 0;
 		}
 
-		private int GX_INS2 ;
 		private string Gx_emsg ;
 		private DateTime A12AActFchHor ;
 		private string AV12AActUsu ;
@@ -185,7 +182,6 @@ namespace GeneXus.Programs
 		private string A158AActPgmNom ;
 		private string A156AActIP ;
 		private string A157AActPgmDes ;
-		private string GxAActPgmDes ;
 		private string A155AActDes ;
 		private Guid A11AActGUID ;
 		private IGxDataStore dsAFPrivado ;
